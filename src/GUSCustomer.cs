@@ -143,7 +143,7 @@ namespace CallaNor
         /// </summary>
         /// <returns>dane w formacie XML</returns>
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStr)]
-        private static string PobierzGUSwartosc()
+        public static string PobierzGUSwartosc()
         {
             // Returns the last result stored on the calling thread only.
             return XmlDoc;
