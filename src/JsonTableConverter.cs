@@ -41,7 +41,7 @@ namespace CallaNor
 
         if (result.Count > 0)
         {
-          rowsAffected = AddToTable(cs.ConnectionString, result);
+          rowsAffected = AddToTable(cs.ConnectionString, tableName, result);
         }
       }
       catch (Exception ex)
@@ -185,7 +185,7 @@ namespace CallaNor
       }
     }
 
-    private static int AddToTable(string connectionString, List<JsonTableConverterAddons.TableRow> items)
+    private static int AddToTable(string connectionString, string tableName, List<JsonTableConverterAddons.TableRow> items)
     {
       using (SqlConnection conn = new SqlConnection(connectionString))
       {
@@ -193,8 +193,7 @@ namespace CallaNor
         try
         {
           conn.Open();
-          // Always inserts into dbo.JSONRows whatever tableName was checked or created.
-          string query = @"INSERT INTO dbo.JSONRows(GUID,Wiersz,Parametr,Wartosc) VALUES (@GUID,@Wiersz,@Parametr,@Wartosc)";
+          string query = @"INSERT INTO " + QuoteTableName(tableName) + @"(GUID,Wiersz,Parametr,Wartosc) VALUES (@GUID,@Wiersz,@Parametr,@Wartosc)";
           // All rows go in one transaction, so one failed insert rolls back the whole batch when
           // Rollback succeeds.
           transaction = conn.BeginTransaction();
