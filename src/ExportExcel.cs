@@ -217,13 +217,14 @@ namespace CallaNor
                 // PodajTabliceRGB returns null on bad input. Indexing rgb then throws, and the
                 // catch leaves the cell unchanged.
                 int[] rgb = PodajTabliceRGB(kolorTla);
+                Color kolor = Color.FromArgb(rgb[0], rgb[1], rgb[2]);
                 // A four-argument range with equal start and end addresses one single cell.
                 using (ExcelRange komorka = workBook.Cells[intAdresWiersza, intAdresKolumny, intAdresWiersza, intAdresKolumny])
                 {
                     // The fill pattern is set to Solid before the colour. EPPlus does not accept a
                     // background colour on a cell with no fill pattern.
                     komorka.Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;
-                    komorka.Style.Fill.BackgroundColor.SetColor(Color.FromArgb(rgb[0], rgb[1], rgb[2]));
+                    komorka.Style.Fill.BackgroundColor.SetColor(kolor);
                 }
             }
             catch (Exception)
@@ -244,10 +245,11 @@ namespace CallaNor
                 int intAdresKolumnyKoniec = Convert.ToInt32(adresKolumnyKoniec);
                 // The colour is parsed once and applied to every cell of the rectangle.
                 int[] rgb = PodajTabliceRGB(kolorTla);
+                Color kolor = Color.FromArgb(rgb[0], rgb[1], rgb[2]);
                 using (ExcelRange komorka = workBook.Cells[intAdresWierszaPoczatek, intAdresKolumnyPoczatek, intAdresWierszaKoniec, intAdresKolumnyKoniec])
                 {
                     komorka.Style.Fill.PatternType = OfficeOpenXml.Style.ExcelFillStyle.Solid;
-                    komorka.Style.Fill.BackgroundColor.SetColor(Color.FromArgb(rgb[0], rgb[1], rgb[2]));
+                    komorka.Style.Fill.BackgroundColor.SetColor(kolor);
                 }
             }
             catch (Exception)
