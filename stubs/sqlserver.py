@@ -104,13 +104,11 @@ def zestaw_wynikow(nazwy, wiersze):
         wartosci = [w[i] for w in wiersze if w[i] is not None]
         if wartosci and all(isinstance(v, int) for v in wartosci):
             typy.append(4 if all(-2 ** 31 <= v < 2 ** 31 for v in wartosci) else 8)
-        elif wartosci and all(isinstance(v, (int, float)) for v in wartosci):
-            typy.append("f")
         else:
             typy.append("s")
     dane = struct.pack("<BH", 0x81, len(nazwy))
     for nazwa, t in zip(nazwy, typy):
-        typ = bytes([0x26, t]) if t in (4, 8) else b"\x6d\x08" if t == "f" else b"\xe7\xff\xff" + COLLATION
+        typ = bytes([0x26, t]) if t in (4, 8) else b"\xe7\xff\xff" + COLLATION
         dane += struct.pack("<IH", 0, 1) + typ + b_varchar(nazwa)
     for w in wiersze:
         dane += b"\xd1"
@@ -120,8 +118,6 @@ def zestaw_wynikow(nazwy, wiersze):
             elif t == "s":  # nvarchar(max) as PLP: total length, one chunk, terminator
                 b = str(v).encode("utf-16-le")
                 dane += struct.pack("<Q", len(b)) + (struct.pack("<I", len(b)) + b if b else b"") + b"\0\0\0\0"
-            elif t == "f":
-                dane += b"\x08" + struct.pack("<d", v)
             else:
                 dane += bytes([t]) + v.to_bytes(t, "little", signed=True)
     return dane
