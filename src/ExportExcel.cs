@@ -39,7 +39,11 @@ namespace CallaNor
         {
             try
             {
-                package = new ExcelPackage(newFile);
+                // A further sheet of the same file goes into the package already open for it.
+                if (package == null || package.File != newFile)
+                {
+                    package = new ExcelPackage(newFile);
+                }
                 workBook = package.Workbook.Worksheets.Add(nazwaArkusza);
                 // After this line, workBook and workSheet point to the same sheet. The cell
                 // writers use workBook, while the chart methods use workSheet.
@@ -60,16 +64,16 @@ namespace CallaNor
         }
 
         /// <summary>
-        /// Ustawia nowy arkusz jako aktywny - zmienia obiekt workSheet
+        /// Ustawia nowy arkusz jako aktywny - zmienia obiekty workSheet i workBook
         /// </summary>
         /// <param name="nazwaArkusza">nwa arkusza do ustawienia </param>
         public static void IniciujNowyArkusz(string nazwaArkusza)
         {
             try
             {
-                // Only workSheet changes here. The cell writers keep writing to the sheet held in
-                // workBook.
+                // Both change here, so the cell writers and the chart methods use the new sheet.
                 workSheet = package.Workbook.Worksheets[nazwaArkusza];
+                workBook = workSheet;
             }
             catch
             {
@@ -389,6 +393,8 @@ namespace CallaNor
             // In this EPPlus collection, index 1 is the first sheet in the workbook.
             ExcelWorksheet wSheet = package.Workbook.Worksheets[1];
 
+            IniciujNowyArkusz(wSheet.Name);
+
             // Row 1 holds bold headers. Data starts in row 2, where DodajSerieWykresu begins its
             // ranges.
             ZapiszDaneDoKomorkiTekst("1", "1", "Nag1", "1");
@@ -405,8 +411,6 @@ namespace CallaNor
             ZapiszDaneDoKomorkiLiczba("3", "2", "1770", "0.00", "0");
             ZapiszDaneDoKomorkiLiczba("4", "2", "1088", "0.00", "0");
 
-            // The cell writers use workBook, so this works only when the first sheet is also the
-            // one in workBook.
             DodajWykres(wSheet.Name, "TestWykresu", "TytulWykresuKS", "10", "50");
         }
 

@@ -29,6 +29,11 @@ namespace CallaNor.Tests
                 ExportExcel.ZapiszDaneDoKomorkiTekst("1", "1", " Nazwa ", "1");
                 ExportExcel.ZapiszDaneDoKomorkiLiczba("2", "1", "6600", "0.00", "0");
                 ExportExcel.ZapiszDaneDoKomorkiLiczba("2", "2", "brak", "0.00", "1");
+                // Drugi arkusz w tym samym skoroszycie, potem powrót do pierwszego
+                ExportExcel.UtworzArkuszExcel("Drugi");
+                ExportExcel.ZapiszDaneDoKomorkiTekst("1", "1", "Drugi", "0");
+                ExportExcel.IniciujNowyArkusz("Dane");
+                ExportExcel.ZapiszDaneDoKomorkiTekst("3", "1", "Koniec", "0");
             });
             Assert.Equal("Nazwa", arkusz.Cells[1, 1].Value);
             Assert.True(arkusz.Cells[1, 1].Style.Font.Bold);
@@ -37,6 +42,8 @@ namespace CallaNor.Tests
             Assert.False(arkusz.Cells[2, 1].Style.Font.Bold);
             Assert.Equal("brak", arkusz.Cells[2, 2].Value);
             Assert.True(arkusz.Cells[2, 2].Style.Font.Bold);
+            Assert.Equal("Koniec", arkusz.Cells[3, 1].Value);
+            Assert.Equal("Drugi", arkusz.Workbook.Worksheets["Drugi"].Cells[1, 1].Value);
         }
 
         [Fact]
