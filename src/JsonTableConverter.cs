@@ -216,7 +216,7 @@ namespace CallaNor
         {
           try
           {
-            transaction.Rollback();
+            transaction?.Rollback();
             // Thrown inside the try so the following catch rethrows it unchanged instead of
             // wrapping it as a rollback failure.
             throw new ApplicationException("Bład zapisu do tabeli, cofnięto transakcję", ex);

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace CallaNor.JsonTableConverterAddons
 {
@@ -59,8 +60,8 @@ namespace CallaNor.JsonTableConverterAddons
           // Dots become the separator and array indexes are stripped through extension methods,
           // e.g. with "|", [0].a.b gives a path built from a and b.
           ParametrName = jt.Path.Replace(".", separator).RemoveNewLine().RemoveArrayBrackets(separator);
-          // A leaf empty container yields a null value, which fails the NOT NULL column on insert.
-          string Value = jt.Value<string>();
+          // A leaf empty container is stored as its JSON text, {} or [].
+          string Value = jt is JValue ? jt.Value<string>() : jt.ToString(Formatting.None);
 
           tableRows.Add(new TableRow(0, GUID, Wiersz, ParametrName, Value));
         }
@@ -94,7 +95,7 @@ namespace CallaNor.JsonTableConverterAddons
       {
         // Row number is the leading array index, e.g. "[3].name" gives 3; for an object root the
         // parse fails and the row is 0.
-        return Int32.Parse(token.Path.Split('.')[0].Replace("[", string.Empty).Replace("]", string.Empty));
+        return Int32.Parse(Regex.Match(token.Path, @"^\[(\d+)\]").Groups[1].Value);
       }
       catch (Exception)
       {

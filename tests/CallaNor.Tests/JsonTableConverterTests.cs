@@ -17,13 +17,14 @@ namespace CallaNor.Tests
         {
             string tabela = NowaNazwa("Json_");
             string guid = Guid.NewGuid().ToString();
-            string json = @"[{""a"":{""b"":""x"",""c"":""1""}},{""a"":{""b"":""żółw""},""items"":[{""name"":""n""}]}]";
+            string json = @"[{""a"":{""b"":""x"",""c"":""1""},""e"":{},""f"":[]},{""a"":{""b"":""żółw""},""items"":[{""name"":""n""}]}]";
 
             Assert.Equal("", JsonTableConverter.ConvertJSONtoTable(PobierzBankiTests.Polaczenie, guid, json, tabela, "|"));
             string wynik = JsonTableConverter.ConvertTableToJSON(PobierzBankiTests.Polaczenie, guid, "", tabela, "|");
 
+            // Pusty obiekt i pusta tablica wracają jako tekst JSON.
             // Indeksy tablic wewnątrz wiersza nie są zapisywane: items[0].name wraca jako items.name
-            JToken oczekiwany = JToken.Parse(@"[{""a"":{""b"":""x"",""c"":""1""}},{""a"":{""b"":""żółw""},""items"":{""name"":""n""}}]");
+            JToken oczekiwany = JToken.Parse(@"[{""a"":{""b"":""x"",""c"":""1""},""e"":""{}"",""f"":""[]""},{""a"":{""b"":""żółw""},""items"":{""name"":""n""}}]");
             Assert.True(JToken.DeepEquals(oczekiwany, JToken.Parse(wynik)), wynik);
         }
 
