@@ -185,7 +185,7 @@ namespace CallaNor
       // The SQL section is empty unless the exception itself is a SqlException; a SqlException
       // wrapped as an inner exception gets only the generic text.
       SaveToEventLog(GetExceptionText(exception) + GetExceptionText(exception as SqlException) +
-                "Wersja produktu: " + Assembly.GetEntryAssembly().GetName().Version + "\n" +
+                "Wersja produktu: " + Assembly.GetEntryAssembly()?.GetName().Version + "\n" +
                 LogEventAppendInfo + "\nZaładowane moduły:\n" + GetLoadedModulesInfo(),
                 EventLogEntryType.Error);
     }

@@ -28,13 +28,18 @@ namespace CallaNor.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             string tekst = "Wpis testowy " + Guid.NewGuid();
             HandleException.SaveToEventLog(tekst, EventLogEntryType.Warning);
+            // Bez zarządzanego programu startowego (tu: xunit) GetEntryAssembly() daje null
+            HandleException.SaveToEventLog(new InvalidOperationException("Błąd testowy"));
 
             using (EventLog dziennik = new EventLog("Application"))
             {
-                EventLogEntry wpis = dziennik.Entries.Cast<EventLogEntry>().Single();
-                Assert.Equal(tekst, wpis.Message);
-                Assert.Equal("CallaNor", wpis.Source);
-                Assert.Equal(EventLogEntryType.Warning, wpis.EntryType);
+                EventLogEntry[] wpisy = dziennik.Entries.Cast<EventLogEntry>().ToArray();
+                Assert.Equal(2, wpisy.Length);
+                Assert.Equal(tekst, wpisy[0].Message);
+                Assert.Equal("CallaNor", wpisy[0].Source);
+                Assert.Equal(EventLogEntryType.Warning, wpisy[0].EntryType);
+                Assert.StartsWith("Opis problemu:\nBłąd testowy", wpisy[1].Message);
+                Assert.Equal(EventLogEntryType.Error, wpisy[1].EntryType);
             }
         }
     }
