@@ -13,13 +13,13 @@ namespace CallaNor
   public static class JsonTableConverter
   {
     [return: MarshalAs(UnmanagedType.LPStr)]
-    public static string ConvertJSONtoTable(string connectionString, string sessionGUID, string json, string tableName, string separtator)
+    public static string ConvertJSONtoTable(string connectionString, string sessionGUID, string json, string tableName, string separator)
     {
       try
       {
         // The separator must be exactly one character, because the reverse conversion splits
         // parameter paths on its characters.
-        if (string.IsNullOrEmpty(connectionString) || string.IsNullOrEmpty(sessionGUID) || string.IsNullOrEmpty(json) || string.IsNullOrEmpty(separtator) || separtator.Length > 1)
+        if (string.IsNullOrEmpty(connectionString) || string.IsNullOrEmpty(sessionGUID) || string.IsNullOrEmpty(json) || string.IsNullOrEmpty(separator) || separator.Length > 1)
         {
           throw new ApplicationException("Niewłaściwy argument funkcji, akceptuje niezerowe parametry oraz jeden znak separatora");
         }
@@ -37,7 +37,7 @@ namespace CallaNor
 
         // Only leaf tokens become rows; an empty object or array gives no rows and nothing is
         // inserted.
-        var result = JsonTableConverterAddons.JsonToTableConverter.Convert(json, separtator, sessionGUID);
+        var result = JsonTableConverterAddons.JsonToTableConverter.Convert(json, separator, sessionGUID);
 
         if (result.Count > 0)
         {
@@ -53,12 +53,12 @@ namespace CallaNor
     }
 
     [return: MarshalAs(UnmanagedType.LPStr)]
-    public static string ConvertTableToJSON(string connectionString, string sessionGUID, string json, string tableName, string separtator)
+    public static string ConvertTableToJSON(string connectionString, string sessionGUID, string json, string tableName, string separator)
     {
       try
       {
         // Unlike ConvertJSONtoTable, json is not checked here because it is not used.
-        if (string.IsNullOrEmpty(connectionString) || string.IsNullOrEmpty(sessionGUID) || string.IsNullOrEmpty(separtator) || separtator.Length > 1)
+        if (string.IsNullOrEmpty(connectionString) || string.IsNullOrEmpty(sessionGUID) || string.IsNullOrEmpty(separator) || separator.Length > 1)
         {
           throw new ApplicationException("Niewłaściwy argument funkcji, akceptuje niezerowe parametry oraz jeden znak separatora");
         }
@@ -66,8 +66,8 @@ namespace CallaNor
         Banki.KreatorConnectionString kcs = new Banki.KreatorConnectionString(connectionString);
         if (TableExists(kcs.ConnectionString, tableName))
         {
-          List<JsonTableConverterAddons.TableRow> tableData = ReadFromTable(kcs.ConnectionString, tableName, sessionGUID, separtator);
-          return JsonTableConverterAddons.JsonFromTableConverter.Convert(tableData, separtator);
+          List<JsonTableConverterAddons.TableRow> tableData = ReadFromTable(kcs.ConnectionString, tableName, sessionGUID, separator);
+          return JsonTableConverterAddons.JsonFromTableConverter.Convert(tableData, separator);
         }
         else
         {
@@ -233,7 +233,7 @@ namespace CallaNor
       }
     }
 
-    private static List<JsonTableConverterAddons.TableRow> ReadFromTable(string connectionString, string tableName, string sessionGUID, string separtator)
+    private static List<JsonTableConverterAddons.TableRow> ReadFromTable(string connectionString, string tableName, string sessionGUID, string separator)
     {
       List<JsonTableConverterAddons.TableRow> tableRows = new List<JsonTableConverterAddons.TableRow>();
       try
