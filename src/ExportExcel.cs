@@ -367,8 +367,6 @@ namespace CallaNor
         /// <param name="maxWierszDanych">ostatni wiersz danych</param>
         public static void DodajSerieWykresu(ExcelChart chart, string nrKolumnySeria, string maxWierszDanychSeria, string nrKolumnyDane, string maxWierszDanych)
         {         
-            ExcelWorksheet wSheet = package.Workbook.Worksheets[1];
-
             int intNrKolumnySeria = Convert.ToInt32(nrKolumnySeria);
             int intNrKolumnyDanych = Convert.ToInt32(nrKolumnyDane);
             int intMaxWierszDanychSeria = Convert.ToInt32(maxWierszDanychSeria);

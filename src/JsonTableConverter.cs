@@ -24,8 +24,6 @@ namespace CallaNor
           throw new ApplicationException("Niewłaściwy argument funkcji, akceptuje niezerowe parametry oraz jeden znak separatora");
         }
 
-        int rowsAffected = 0;
-
         Banki.KreatorConnectionString cs = new Banki.KreatorConnectionString(connectionString);
 
         // TableExists throws if a table exists with a different shape, so a mismatched table is
@@ -41,7 +39,7 @@ namespace CallaNor
 
         if (result.Count > 0)
         {
-          rowsAffected = AddToTable(cs.ConnectionString, tableName, result);
+          AddToTable(cs.ConnectionString, tableName, result);
         }
       }
       catch (Exception ex)

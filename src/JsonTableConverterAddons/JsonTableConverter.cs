@@ -54,12 +54,10 @@ namespace CallaNor.JsonTableConverterAddons
 
         foreach (JToken jt in jTokens)
         {
-          int Wiersz = 0;
-          string ParametrName = "";
-          Wiersz = GetRowNumber(jt);
+          int Wiersz = GetRowNumber(jt);
           // Dots become the separator and array indexes are stripped through extension methods,
           // e.g. with "|", [0].a.b gives a path built from a and b.
-          ParametrName = jt.Path.Replace(".", separator).RemoveNewLine().RemoveArrayBrackets(separator);
+          string ParametrName = jt.Path.Replace(".", separator).RemoveNewLine().RemoveArrayBrackets(separator);
           // A leaf empty container is stored as its JSON text, {} or [].
           string Value = jt is JValue ? jt.Value<string>() : jt.ToString(Formatting.None);
 
