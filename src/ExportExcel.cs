@@ -345,7 +345,7 @@ namespace CallaNor
             workSheet = package.Workbook.Worksheets[nazwaArkusza];
 
             // dodajemy wykres
-            var chart = workSheet.Drawings.AddChart(nazwaWykresu, OfficeOpenXml.Drawing.Chart.eChartType.BarStacked) as ExcelBarChart;
+            var chart = workSheet.Drawings.AddChart(nazwaWykresu, OfficeOpenXml.Drawing.Chart.eChartType.BarStacked);
 
             // The ranges are fixed: labels in column 1 and values in column 2, both in rows 2 to
             // 6. This matches the layout written by RysujWykres.
